@@ -9,6 +9,7 @@ using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.SDK.EntityModel.Attributes;
 using Crestron.SimplSharp.CrestronIO;
+using GalmeVia.UITiles.ToDoList;
 
 public class ToDoListEntity : ReflectedAttributeDriverEntity
 {
