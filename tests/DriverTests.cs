@@ -178,6 +178,26 @@ public class DriverTests
         var reported = (string)driver.Changes.Last(c => c.Key == "extension:uiDefinition").Value;
         Assert.Equal(ShippedXml.Replace("showinroompage=\"#true\" showinhomepage=\"#false\"",
             "showinroompage=\"#false\" showinhomepage=\"#true\""), reported);
+
+        // A second title sent while the panel still takes the first must reach the panel last.
+        string panelTitle = null;
+        Thread later = null;
+        driver.Controller.PropertiesChanged += batch =>
+        {
+            foreach (var c in batch.Where(c => c.Key == "mainPageTitle"))
+            {
+                if ((string)c.Value.GetValue<object>() == "Party")
+                {
+                    later = new Thread(() => driver.Config("MainPageTitle", new DriverEntityValue("Groceries")));
+                    later.Start();
+                    later.Join(300);
+                }
+                panelTitle = (string)c.Value.GetValue<object>();
+            }
+        };
+        driver.Config("MainPageTitle", new DriverEntityValue("Party"));
+        later.Join();
+        Assert.Equal(driver.Get("mainPageTitle"), panelTitle);
     }
 
     [Fact]

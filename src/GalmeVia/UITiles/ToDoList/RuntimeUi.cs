@@ -170,9 +170,9 @@ namespace GalmeVia.UITiles.ToDoList
                 if (_last.TryGetValue(id, out current) && current == key) return;
                 _last[id] = key;
                 property.Value = value;
+                // Notify runs inside the lock so panels get the values in the order they were cached.
+                if (Registered) _notify(id, value);
             }
-            // Notify runs outside the lock so a slow panel callback cannot block other pushes.
-            if (Registered) _notify(id, value);
         }
     }
 }
