@@ -186,13 +186,14 @@ public class DriverTests
         {
             foreach (var c in batch.Where(c => c.Key == "mainPageTitle"))
             {
-                if ((string)c.Value.GetValue<object>() == "Party")
+                var title = (string)c.Value.GetValue<object>();
+                if (title == "Party")
                 {
                     later = new Thread(() => driver.Config("MainPageTitle", new DriverEntityValue("Groceries")));
                     later.Start();
                     later.Join(300);
                 }
-                panelTitle = (string)c.Value.GetValue<object>();
+                panelTitle = title;
             }
         };
         driver.Config("MainPageTitle", new DriverEntityValue("Party"));
