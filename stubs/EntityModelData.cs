@@ -1,5 +1,5 @@
-// Stand-in for the control system's driver SDK (no registry serves it): the values and the plain
-// definition types that the driver builds, each holding what its constructor gets.
+// Stand-in for the control system's driver SDK (no registry serves it): the values, and the
+// definition types that the driver builds; the stand-in host reads no definition, so they keep nothing.
 using System;
 using System.Collections.Generic;
 
@@ -34,106 +34,45 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
 
 	public class DriverEntityLocalizedString
 	{
-		public DriverEntityLocalizedString(string text, string resourceKey = null) { Text = text; ResourceKey = resourceKey; }
-		public string Text { get; private set; }
-		public string ResourceKey { get; private set; }
+		public DriverEntityLocalizedString(string text, string resourceKey = null) { }
 	}
 
 	public class DriverEntityTypeDefinition
 	{
-		public DriverEntityTypeDefinition(DriverEntityValueType type, DriverEntityValueType itemType = default(DriverEntityValueType))
-		{
-			Type = type;
-			ItemType = itemType;
-		}
-
-		public DriverEntityValueType Type { get; private set; }
-		public DriverEntityValueType ItemType { get; private set; }
+		public DriverEntityTypeDefinition(DriverEntityValueType type, DriverEntityValueType itemType = default(DriverEntityValueType)) { }
 	}
 
 	public class DriverEntityParameterDefinition
 	{
 		public DriverEntityParameterDefinition(DriverEntityLocalizedString name, DriverEntityLocalizedString description,
-			DriverEntityTypeDefinition type)
-		{
-			Name = name;
-			Description = description;
-			Type = type;
-		}
-
-		public DriverEntityLocalizedString Name { get; private set; }
-		public DriverEntityLocalizedString Description { get; private set; }
-		public DriverEntityTypeDefinition Type { get; private set; }
+			DriverEntityTypeDefinition type) { }
 	}
 
 	public class DriverEntityPropertyDefinition
 	{
 		public DriverEntityPropertyDefinition(DriverEntityLocalizedString name, DriverEntityLocalizedString description,
-			DriverEntityTypeDefinition type)
-		{
-			Name = name;
-			Description = description;
-			Type = type;
-		}
-
-		public DriverEntityLocalizedString Name { get; private set; }
-		public DriverEntityLocalizedString Description { get; private set; }
-		public DriverEntityTypeDefinition Type { get; private set; }
+			DriverEntityTypeDefinition type) { }
 	}
 
 	public class DriverEntityPropertyMetadata
 	{
-		public DriverEntityPropertyMetadata(bool isSettable, bool isObservable, bool isProgrammable)
-		{
-			IsSettable = isSettable;
-			IsObservable = isObservable;
-			IsProgrammable = isProgrammable;
-		}
-
-		public bool IsSettable { get; private set; }
-		public bool IsObservable { get; private set; }
-		public bool IsProgrammable { get; private set; }
+		public DriverEntityPropertyMetadata(bool isSettable, bool isObservable, bool isProgrammable) { }
 	}
 
 	public class DriverEntityCommandDefinition
 	{
 		public DriverEntityCommandDefinition(IDictionary<string, DriverEntityParameterDefinition> parameters,
-			DriverEntityTypeDefinition resultType, DriverEntityLocalizedString description, DriverEntityLocalizedString name)
-		{
-			Parameters = parameters;
-			ResultType = resultType;
-			Description = description;
-			Name = name;
-		}
-
-		public IDictionary<string, DriverEntityParameterDefinition> Parameters { get; private set; }
-		public DriverEntityTypeDefinition ResultType { get; private set; }
-		public DriverEntityLocalizedString Description { get; private set; }
-		public DriverEntityLocalizedString Name { get; private set; }
+			DriverEntityTypeDefinition resultType, DriverEntityLocalizedString description, DriverEntityLocalizedString name) { }
 	}
 
 	public class DriverEntityCommandMetadata
 	{
-		public DriverEntityCommandMetadata(bool isProgrammable, bool isHidden)
-		{
-			IsProgrammable = isProgrammable;
-			IsHidden = isHidden;
-		}
-
-		public bool IsProgrammable { get; private set; }
-		public bool IsHidden { get; private set; }
+		public DriverEntityCommandMetadata(bool isProgrammable, bool isHidden) { }
 	}
 
 	public class DriverEntityCommandResult
 	{
-		public DriverEntityCommandResult(bool hasResult, DriverEntityValue? result)
-		{
-			HasResult = hasResult;
-			Result = result;
-		}
-
-		public bool HasResult { get; private set; }
-		public DriverEntityValue? Result { get; private set; }
+		public DriverEntityCommandResult(bool hasResult, DriverEntityValue? result) { }
 	}
 
 	/// <summary>

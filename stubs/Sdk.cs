@@ -89,19 +89,10 @@ namespace Crestron.DeviceDrivers.SDK
 
 	public class DataDrivenConfigurationControllerArgs
 	{
-		public DriverControllerCreationArgs CreationArgs { get; private set; }
-		public DriverImplementationResources Resources { get; private set; }
-		public string ControllerId { get; private set; }
-
 		public static DataDrivenConfigurationControllerArgs FromResources(DriverControllerCreationArgs args,
 			DriverImplementationResources resources, string controllerId)
 		{
-			return new DataDrivenConfigurationControllerArgs
-			{
-				CreationArgs = args,
-				Resources = resources,
-				ControllerId = controllerId
-			};
+			return new DataDrivenConfigurationControllerArgs();
 		}
 	}
 

@@ -76,16 +76,10 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 			ExecuteMethod execute, string[] parameterNames)
 		{
 			Id = id;
-			Definition = definition;
-			Metadata = metadata;
 			_execute = execute;
-			ParameterNames = parameterNames;
 		}
 
 		public string Id { get; private set; }
-		public DriverEntityCommandDefinition Definition { get; private set; }
-		public DriverEntityCommandMetadata Metadata { get; private set; }
-		public string[] ParameterNames { get; private set; }
 
 		public override void Execute(object instance, IDictionary<string, DriverEntityValue> args,
 			Action<DriverEntityCommandResult> done)
@@ -317,12 +311,10 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 		public ConfigurableDriverEntity(string controllerId, ReflectedAttributeDriverEntity entity,
 			DataDrivenConfigurationController configurationController)
 		{
-			ControllerId = controllerId;
 			Entity = entity;
 			ConfigurationController = configurationController;
 		}
 
-		public string ControllerId { get; private set; }
 		public ReflectedAttributeDriverEntity Entity { get; private set; }
 		public DataDrivenConfigurationController ConfigurationController { get; private set; }
 	}
